@@ -1,0 +1,10 @@
+namespace Rest
+{
+  /// <summary>
+  /// Picks a named client.
+  /// </summary>
+  public interface IRestClientStrategy
+  {
+    IRestClient Use(string name);
+  }
+}
