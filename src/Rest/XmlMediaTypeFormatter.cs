@@ -15,7 +15,10 @@ namespace Rest
     /// </summary>
     public class XmlMediaTypeFormatter : MediaTypeFormatterBase
     {
-        public Encoding Encoding { get; set; } = Encoding.UTF8;
+        /// <summary>
+        /// UTF-8 without a byte order mark, so the serialized string starts with the XML itself.
+        /// </summary>
+        public Encoding Encoding { get; set; } = new UTF8Encoding(false);
 
         public XmlMediaTypeFormatter(ILogger<XmlMediaTypeFormatter> logger) : base(logger)
         {
@@ -74,8 +77,8 @@ namespace Rest
                     xmlSerializer.Serialize(writer, content);
                 }
 
-                // With Encoding.UTF8 the byte order mark is kept in the bytes and so shows up at
-                // the start of the string.
+                // An encoding that writes a byte order mark would put it at the start of the
+                // string, where DeserializeObject cannot read it.
                 serializedObject = this.Encoding.GetString(memoryStream.ToArray());
             }
 

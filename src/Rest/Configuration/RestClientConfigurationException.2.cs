@@ -5,11 +5,8 @@ namespace Rest.Configuration
   /// <summary>
   /// Thrown when configured type names cannot be resolved or a client certificate is missing.
   /// </summary>
-  public class RestClientConfigurationException : RestClientException
+  public partial class RestClientConfigurationException : RestClientException
   {
-    public RestClientConfigurationException(String message) : base(message)
-    {
-    }
     public RestClientConfigurationException(String message, Exception innerException) : base(message, innerException)
     {
     }

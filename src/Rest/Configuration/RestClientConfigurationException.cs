@@ -5,7 +5,7 @@ namespace Rest.Configuration
     /// <summary>
     /// Thrown when the client configuration is missing.
     /// </summary>
-    public class RestClientConfigurationException : Exception
+    public partial class RestClientConfigurationException
     {
         public RestClientConfigurationException(string message) : base(message)
         {
