@@ -170,9 +170,8 @@ namespace RestClient
             }
             catch (Exception ex)
             {
-                // url is still null whenever the constructor threw, so this line logs only
-                // "Invalid url "; the cause is kept in ErrorMessage.
-                Trace.TraceError("Invalid url " + url?.ToString());
+                // The cause is kept in ErrorMessage.
+                Trace.TraceError("Invalid url " + relativeUrl);
                 ErrorMessage = ex.Message;
                 return data;
             }
