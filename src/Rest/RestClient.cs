@@ -42,9 +42,10 @@ namespace Rest
         {
             // Reads the "Rest" section from the application config file; a missing section or one
             // of another type leaves this null.
-            Configuration = ConfigurationManager.GetSection("Rest") as IRestClientConfiguration;
-            if(Configuration == null)
+            var section = ConfigurationManager.GetSection("Rest") as RestClientConfigurationSection;
+            if(section == null)
                 throw new RestClientConfigurationException("Configuration is not set");
+            Configuration = RestClientConfiguration.From(section);
 
             // Falls back to a NullLogger so the rest of the class never null-checks Logger.
             Logger = (ILogger)logger ?? new NullLogger();

@@ -31,12 +31,15 @@ namespace Rest.Tests
 
         public string Uri { get; }
 
-        public TestServer(Func<Received, HttpListenerResponse, Task> handler)
+        public TestServer(Func<Received, HttpListenerResponse, Task> handler, int port = 0)
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint) probe.LocalEndpoint).Port;
-            probe.Stop();
+            if (port == 0)
+            {
+                var probe = new TcpListener(IPAddress.Loopback, 0);
+                probe.Start();
+                port = ((IPEndPoint) probe.LocalEndpoint).Port;
+                probe.Stop();
+            }
 
             this.handler = handler;
             this.Uri = $"http://127.0.0.1:{port}/";

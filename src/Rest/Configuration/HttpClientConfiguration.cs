@@ -27,7 +27,7 @@ namespace Rest.Configuration
 
         /// <summary>
         /// Only keys that are present and parse are applied; a null section or bad values keep the
-        /// current settings. ConnectionMaxIdleTime is never read here.
+        /// current settings.
         /// </summary>
         public void Configure(IConfigurationSection options)
         {
@@ -42,6 +42,12 @@ namespace Rest.Configuration
                 && TimeSpan.TryParse(options["timeout"], out var timeout))
             {
                 this.Timeout = timeout;
+            }
+
+            if (!string.IsNullOrEmpty(options?["connectionMaxIdleTime"])
+                && TimeSpan.TryParse(options["connectionMaxIdleTime"], out var connectionMaxIdleTime))
+            {
+                this.ConnectionMaxIdleTime = connectionMaxIdleTime;
             }
         }
     }

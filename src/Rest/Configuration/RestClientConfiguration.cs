@@ -67,8 +67,7 @@ namespace Rest.Configuration
       return InitializeFromFile<RestClientConfiguration>(filename);
     }
     /// <summary>
-    /// The type argument only takes effect when the file exists; otherwise the result is a plain
-    /// RestClientConfiguration, not TRestClientConfiguration.
+    /// A null or missing file yields a TRestClientConfiguration with defaults.
     /// </summary>
     public static IRestClientConfiguration From<TRestClientConfiguration>(String filename)
       where TRestClientConfiguration : IRestClientConfiguration, new()
@@ -126,7 +125,7 @@ namespace Rest.Configuration
         return InitializeFromConfiguration<TRestClientConfiguration>(configuration);
       }
 
-      return new RestClientConfiguration();
+      return new TRestClientConfiguration();
     }
     private static IRestClientConfiguration InitializeFromConfiguration<TRestClientConfiguration>(IConfiguration configurationSection)
       where TRestClientConfiguration : IRestClientConfiguration, new()
