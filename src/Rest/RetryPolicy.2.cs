@@ -28,6 +28,7 @@ namespace Rest
             CancellationToken cancellationToken)
         {
             this.RetryInterval = this.Configuration.RetryInterval;
+            this.Retries = 0;
 
             var result = await this.TryExecuteAsync(func, cancellationToken);
 
@@ -50,9 +51,9 @@ namespace Rest
                         break;
                     }
 
-                    // Counts after comparing, so MaxRetryCount 3 allows 4 repeats after the first
-                    // attempt, one more than the base class.
-                    if (this.Retries++ >= this.Configuration.MaxRetryCount)
+                    // Counts before comparing, as the base class does, so MaxRetryCount 3 means at
+                    // most 3 repeats after the first attempt.
+                    if (++this.Retries >= this.Configuration.MaxRetryCount)
                     {
                         break;
                     }

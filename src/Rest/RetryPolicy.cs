@@ -36,8 +36,7 @@ namespace Rest
         public IRetryPolicyConfiguration Configuration { get; }
 
         /// <summary>
-        /// Not reset between calls, so a reused instance starts with the count left by its last
-        /// run.
+        /// Repeats made by the current run; reset at the start of each run.
         /// </summary>
         public int Retries { get; protected set; }
 
@@ -50,8 +49,9 @@ namespace Rest
             Func<IRetryPolicy, bool> condition,
             CancellationToken cancellationToken)
         {
-            // Each run starts again from the configured first pause.
+            // Each run starts again from the configured first pause and no repeats.
             this.RetryInterval = this.Configuration.RetryInterval;
+            this.Retries = 0;
 
             var result = await this.TryExecuteAsync(func, cancellationToken).ConfigureAwait(false);
 
