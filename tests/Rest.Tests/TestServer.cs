@@ -33,19 +33,20 @@ namespace Rest.Tests
 
         public TestServer(Func<Received, HttpListenerResponse, Task> handler, int port = 0)
         {
-            if (port == 0)
-            {
-                var probe = new TcpListener(IPAddress.Loopback, 0);
-                probe.Start();
-                port = ((IPEndPoint) probe.LocalEndpoint).Port;
-                probe.Stop();
-            }
-
             this.handler = handler;
-            this.Uri = $"http://127.0.0.1:{port}/";
+            this.Uri = $"http://127.0.0.1:{(port == 0 ? FreePort() : port)}/";
             this.listener.Prefixes.Add(this.Uri);
             this.listener.Start();
             Task.Run(this.ListenAsync);
+        }
+
+        public static int FreePort()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint) probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
         }
 
         public static async Task Reply(HttpListenerResponse response, int status, string body = null, string contentType = "application/json")

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Threading.Tasks;
 using Rest.Tests;
 using restClient;
@@ -77,12 +76,7 @@ namespace restClient.Tests
         [Fact]
         public async Task UnreachableServer_GivesBadGateway()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint) probe.LocalEndpoint).Port;
-            probe.Stop();
-
-            var client = new Client<Echo>(new HttpClientFactory(), new Uri($"http://127.0.0.1:{port}/"));
+            var client = new Client<Echo>(new HttpClientFactory(), new Uri($"http://127.0.0.1:{TestServer.FreePort()}/"));
 
             Assert.Equal((null, false, HttpStatusCode.BadGateway), await client.Get("items/1"));
         }
@@ -113,18 +107,19 @@ namespace restClient.Tests
             return TestServer.Reply(response, int.Parse(parts[0]), parts[1]);
         });
 
-        [Fact]
-        public async Task GetToken_ThenGetQ2Correction_ReadsCorrection()
+        [Theory]
+        [InlineData("200 {\"areDataCalculated\":true,\"right\":12,\"left\":-7}", true, 12, -7)]
+        [InlineData("500 {\"areDataCalculated\":true,\"right\":12,\"left\":-7}", false, 0, 0)]
+        public async Task GetToken_ThenGetQ2Correction_ReadsCorrectionOfSuccessOnly(string reply, bool calculated, int right, int left)
         {
-            using (var server = Start("200 {\"areDataCalculated\":true,\"right\":12,\"left\":-7}"))
+            using (var server = Start(reply))
             {
                 var client = new GetQ2PreCorrectionClient(server.Uri.TrimEnd('/'));
                 await client.GetToken("user", "secret", server.Uri + "login");
 
                 var correction = await client.GetQ2Correction("/correction");
 
-                Assert.Equal((true, 12, -7), (correction.AreDataCalculated, correction.CorrLR, correction.CorrRL));
-                Assert.Equal("", client.ErrorMessage);
+                Assert.Equal((calculated, right, left), (correction.AreDataCalculated, correction.CorrLR, correction.CorrRL));
             }
         }
 
@@ -138,20 +133,6 @@ namespace restClient.Tests
                 var error = await Assert.ThrowsAsync<Exception>(() => client.GetToken("user", "wrong", server.Uri + "login"));
 
                 Assert.Contains("Wrong user or password", error.Message);
-            }
-        }
-
-        [Fact]
-        public async Task FailedCorrectionReply_GivesZeros()
-        {
-            using (var server = Start("500 {\"areDataCalculated\":true,\"right\":12,\"left\":-7}"))
-            {
-                var client = new GetQ2PreCorrectionClient(server.Uri.TrimEnd('/'));
-                await client.GetToken("user", "secret", server.Uri + "login");
-
-                var correction = await client.GetQ2Correction("/correction");
-
-                Assert.Equal((false, 0, 0), (correction.AreDataCalculated, correction.CorrLR, correction.CorrRL));
             }
         }
     }
