@@ -227,7 +227,9 @@ namespace Rest.Tests
                 using (var client = Create(server, x => x.Formatters = new List<IMediaTypeFormatter> { new TextMediaTypeFormatter(null) }))
                     Assert.Equal("héllo", await client.SendAsync<string>("POST", "echo", null, null, "héllo", None));
 
-                using (var client = Create(server, x => x.Formatters = new List<IMediaTypeFormatter> { new XmlMediaTypeFormatter(null) }))
+                var xml = new XmlMediaTypeFormatter(null);
+                Assert.Equal(4, ((Item) xml.DeserializeObject(typeof(Item), xml.SerializeObject(typeof(Item), new Item { Id = 4 }))).Id);
+                using (var client = Create(server, x => x.Formatters = new List<IMediaTypeFormatter> { xml }))
                     Assert.Equal("x & y", (await client.SendAsync<Item>("POST", "echo", null, null, new Item { Id = 4, Name = "x & y" }, None)).Name);
 
                 using (var client = Create(server))
