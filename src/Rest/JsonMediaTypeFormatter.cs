@@ -1,5 +1,6 @@
 using System;
 using System.Net.Http;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
@@ -11,6 +12,8 @@ namespace Rest
     /// </summary>
     public class JsonMediaTypeFormatter : MediaTypeFormatterBase
     {
+        private static readonly MethodInfo Deserialize = typeof(JsonContentSerializer).GetMethod(nameof(JsonContentSerializer.Deserialize));
+
         private readonly JsonContentSerializer serializer = new JsonContentSerializer();
 
         public JsonMediaTypeFormatter(ILogger<JsonMediaTypeFormatter> logger) : base(logger)
@@ -46,8 +49,7 @@ namespace Rest
                 return null;
             }
 
-            return typeof(JsonContentSerializer).GetMethod(nameof(JsonContentSerializer.Deserialize))
-                .MakeGenericMethod(type).Invoke(this.serializer, new object[] { json });
+            return Deserialize.MakeGenericMethod(type).Invoke(this.serializer, new object[] { json });
         }
     }
 }
