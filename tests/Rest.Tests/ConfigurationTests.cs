@@ -53,6 +53,10 @@ namespace Rest.Tests
 
             var jwt = FromJson(@"{ ""uri"": ""http://127.0.0.1:5080"", ""authentication"": { ""type"": ""jwt"", ""accessToken"": ""token"" } }");
             Assert.Equal("token", Assert.IsType<JwtAuthentication>(jwt.Authentication).AccessToken);
+
+            var untyped = FromJson(@"{ ""uri"": ""http://127.0.0.1:5080"", ""authentication"": { ""username"": ""user"", ""password"": ""secret"" } }");
+            var untypedBasic = Assert.IsType<BasicAuthentication>(untyped.Authentication);
+            Assert.Equal(("user", "secret"), (untypedBasic.Username, untypedBasic.Password));
         }
 
         [Fact]

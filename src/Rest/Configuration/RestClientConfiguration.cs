@@ -156,9 +156,9 @@ namespace Rest.Configuration
       if (authenticationSection.GetChildren().Any())
       {
         IAuthentication authentication = null;
-        // "basic" and "jwt" are matched exactly and case-sensitively; any other value is tried as
-        // a type name.
-        if (configurationSection["authentication:type"] == "basic")
+        // "basic" and "jwt" are matched exactly and case-sensitively; a missing type means basic,
+        // as in the section-based path, and any other value is tried as a type name.
+        if (String.IsNullOrEmpty(configurationSection["authentication:type"]) || configurationSection["authentication:type"] == "basic")
         {
           authentication = new BasicAuthentication();
           authentication.Configure(authenticationSection);
@@ -197,9 +197,9 @@ namespace Rest.Configuration
         configuration.Formatters.Clear();
         foreach (var formattersSection in formattersSections)
         {
-          // Unknown or non-formatter types are skipped silently; if none resolve, the formatter
-          // list ends up empty.
-          var formatterType = Type.GetType(formattersSection["type"]);
+          // Missing, unknown or non-formatter types are skipped silently; if none resolve, the
+          // formatter list ends up empty.
+          var formatterType = String.IsNullOrEmpty(formattersSection["type"]) ? null : Type.GetType(formattersSection["type"]);
           var formatterFound = formatterType != null && typeof(IMediaTypeFormatter).GetTypeInfo().IsAssignableFrom(formatterType);
           if (formatterFound)
           {
