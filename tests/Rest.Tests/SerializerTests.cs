@@ -46,5 +46,17 @@ namespace Rest.Tests
             Assert.Equal(1, tags[0]);
             Assert.Equal("x", ((IDictionary<string, object>) tags[1])["Kind"]);
         }
+
+        [Fact]
+        public void DictionaryConverter_ConvertsValuesToTheValueType()
+        {
+            var converter = new DictionaryConverter();
+
+            Assert.Equal(3L, JsonConvert.DeserializeObject<Dictionary<string, long>>("{\"count\":3}", converter)["Count"]);
+            Assert.Equal(2.0, JsonConvert.DeserializeObject<Dictionary<string, double>>("{\"ratio\":2}", converter)["Ratio"]);
+            Assert.Equal("0.5", JsonConvert.DeserializeObject<Dictionary<string, string>>("{\"ratio\":0.5}", converter)["Ratio"]);
+            Assert.Equal(new List<long> { 1, 2 }, JsonConvert.DeserializeObject<Dictionary<string, List<long>>>("{\"ids\":[1,2]}", converter)["Ids"]);
+            Assert.Equal(7L, JsonConvert.DeserializeObject<Dictionary<string, Dictionary<string, long>>>("{\"sizes\":{\"big\":7}}", converter)["Sizes"]["Big"]);
+        }
     }
 }

@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace Rest.Serialization
 {
@@ -66,7 +67,7 @@ namespace Rest.Serialization
             switch (reader.TokenType)
             {
                 case JsonToken.StartObject:
-                    // Nested objects get the same key and value types as the outer dictionary.
+                    // Nested objects get the key and value types of the dictionary type passed in.
                     return this.ReadObject(reader, objectType);
 
                 case JsonToken.StartArray:
@@ -84,9 +85,16 @@ namespace Rest.Serialization
                     return reader.Value;
 
                 case JsonToken.Float:
-                    // Decimal keeps decimal fractions such as 0.1 exact, but numbers beyond
-                    // decimal's range throw here.
-                    return Convert.ToDecimal(reader.Value);
+                    // Decimal keeps decimal fractions such as 0.1 exact; numbers beyond decimal's
+                    // range stay double.
+                    try
+                    {
+                        return Convert.ToDecimal(reader.Value);
+                    }
+                    catch (OverflowException)
+                    {
+                        return reader.Value;
+                    }
 
                 case JsonToken.Date:
                 case JsonToken.String:
@@ -162,9 +170,12 @@ namespace Rest.Serialization
                             throw new JsonSerializationException("Unexpected end when reading dictionary");
                         }
 
-                        var value = this.ReadValue(reader, objectType);
+                        // A nested object is read with the value type when that is a dictionary
+                        // too, and a value of another type is converted to the value type.
+                        var valueType = objectType.GenericTypeArguments[1];
+                        var value = this.ReadValue(reader, this.CanConvert(valueType) ? valueType : objectType);
 
-                        dictionary[propertyName] = value;
+                        dictionary[propertyName] = value == null || valueType.IsInstanceOfType(value) ? value : JToken.FromObject(value).ToObject(valueType);
                         break;
 
                     case JsonToken.EndObject:
