@@ -58,7 +58,9 @@ namespace Rest
         {
             if (!this.disposed)
             {
-                if (this.restClients != null)
+                // Only an explicit Dispose disposes the clients; the finalizer leaves them to
+                // whoever still holds them.
+                if (disposing && this.restClients != null)
                 {
                     foreach (var restClient in this.restClients.Values)
                     {

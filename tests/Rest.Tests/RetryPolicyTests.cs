@@ -96,6 +96,29 @@ namespace Rest.Tests
 
     public class RestClientManagerTests
     {
+        private class FinalizedManager : RestClientManager
+        {
+            public FinalizedManager() : base(null)
+            {
+            }
+
+            public void RunFinalizer() => this.Dispose(false);
+        }
+
+        [Fact]
+        public async Task ManagerDroppedWithoutDispose_LeavesItsClientsWorking()
+        {
+            using (var server = new TestServer((request, response) => TestServer.Reply(response, 200, "\"ok\"")))
+            {
+                var manager = new FinalizedManager();
+                var client = manager.Get(server.Uri);
+
+                manager.RunFinalizer();
+
+                Assert.Equal("ok", await client.SendAsync<string>("GET", "", null, null, null, CancellationToken.None));
+            }
+        }
+
         [Fact]
         public void Get_CachesClientsPerUrlUntilDisposed()
         {
