@@ -92,20 +92,15 @@ namespace Rest
             string serialized = null;
             if (value != null)
             {
-                // Formatting lives on the one shared settings object, so it is changed for this
-                // call only and put back afterwards. Concurrent calls can see each other's
-                // formatting.
-                Formatting oldFormatting = this.jsonSerializerSettings.Formatting;
+                // The formatting is chosen for this call only and handed to SerializeObject, so
+                // the shared settings object is never changed.
+                Formatting formatting = this.jsonSerializerSettings.Formatting;
                 if (indent)
                 {
-                    this.jsonSerializerSettings.Formatting = Formatting.Indented;
+                    formatting = Formatting.Indented;
                 }
 
-                serialized = JsonConvert.SerializeObject(value, this.jsonSerializerSettings);
-                // Restores the previous formatting so a later call without indent does not inherit
-                // indented output. If SerializeObject throws, this line is skipped and the
-                // indented setting stays in place.
-                this.jsonSerializerSettings.Formatting = oldFormatting;
+                serialized = JsonConvert.SerializeObject(value, formatting, this.jsonSerializerSettings);
             }
 
             return serialized;

@@ -82,7 +82,7 @@ namespace Rest
                 
                 // The first formatter in configured order that accepts TResult wins, so formatter
                 // order decides the Accept headers and the reader.
-                var responseFormatter = Configuration.Formatters.FirstOrDefault(x => x.CanWriteType(typeof(TResult)));
+                var responseFormatter = Configuration.Formatters.FirstOrDefault(x => x.CanReadType(typeof(TResult)));
                 if(responseFormatter == null)
                     throw new RestClientException("Media type formatter is not defined");
 
@@ -106,6 +106,7 @@ namespace Rest
                         //check if credentials are expired
                         if(Configuration?.Authentication is IRevokableAuthentication revokableAuthentication && await revokableAuthentication.ShouldRevokeCredentialsAsync(context, cancellationToken)) {
                             await revokableAuthentication.RevokeCredentialsAsync(cancellationToken);
+                            context.Response.Dispose();
                             // A sent HttpRequestMessage cannot be sent again, so a new one is
                             // built rather than reusing the first.
                             context.Request = await GetRequestAsync<TResult>(method, uriBuilder.Uri, content, headers, responseFormatter, cancellationToken);
@@ -450,6 +451,7 @@ namespace Rest
                         //check if credentials are expired
                         if(Configuration?.Authentication is IRevokableAuthentication revokableAuthentication && await revokableAuthentication.ShouldRevokeCredentialsAsync(context, cancellationToken)) {
                             await revokableAuthentication.RevokeCredentialsAsync(cancellationToken);
+                            context.Response.Dispose();
                             context.Request = await GetRequestAsync(uriBuilder.Uri, headers);
                             await revokableAuthentication.SetCredentialsAsync(context.Request, cancellationToken);
                             context.Response = await httpClient.SendAsync(context.Request, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
@@ -654,7 +656,7 @@ namespace Rest
                 httpClient.DefaultRequestHeaders.ExpectContinue = false;
                 httpClient.DefaultRequestHeaders.Add("Connection", "Keep-Alive");
                 httpClient.DefaultRequestHeaders.CacheControl = new CacheControlHeaderValue { NoCache = true };
-                httpClient.DefaultRequestHeaders.Add("UserAgent", 
+                httpClient.DefaultRequestHeaders.Add("User-Agent", 
                     $"RestClient/{typeof(RestClient).GetTypeInfo().Assembly.GetName().Version} ({RuntimeInformation.FrameworkDescription})");
             }
             catch(RestClientConfigurationException) {
