@@ -68,9 +68,11 @@ namespace RestClient
             {
                 url = new Uri(_baseUrl + relativeUrl);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                // The cause is kept in ErrorMessage, as on the POST path.
                 Trace.TraceError($"Invalid url {relativeUrl}");
+                ErrorMessage = ex.Message;
                 return default(TResult);
             }
 

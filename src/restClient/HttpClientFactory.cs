@@ -6,11 +6,12 @@ using System.Net.Http;
 namespace restClient
 {
     /// <summary>
-    /// Keeps one HttpClient per base address for later calls and logs through Trace.
+    /// Keeps one handler, and so one connection pool, per base address and gives each caller its
+    /// own HttpClient on it, whose headers and timeout are that caller's; logs through Trace.
     /// </summary>
     public class HttpClientFactory : IHttpClientFactory
     {
-        private readonly ConcurrentDictionary<Uri, HttpClient> clients = new ConcurrentDictionary<Uri, HttpClient>();
+        private readonly ConcurrentDictionary<Uri, HttpMessageHandler> handlers = new ConcurrentDictionary<Uri, HttpMessageHandler>();
 
         /// <summary>
         /// Refresh token sent to "login/refresh"; the caller sets it after its login and each
@@ -20,7 +21,7 @@ namespace restClient
 
         public HttpClient GetOrCreate(Uri baseUri)
         {
-            return clients.GetOrAdd(baseUri, uri => new HttpClient { BaseAddress = uri });
+            return new HttpClient(handlers.GetOrAdd(baseUri, uri => new HttpClientHandler()), false) { BaseAddress = baseUri };
         }
 
         public void LogError(Exception ex, string message)

@@ -74,6 +74,23 @@ namespace restClient.Tests
         }
 
         [Fact]
+        public async Task ClientsOnOneBaseAddress_KeepTheirOwnTokenVersionAndTimeout()
+        {
+            using (var server = new TestServer(EchoReply))
+            {
+                var factory = new HttpClientFactory();
+                var first = new Client<Echo>(factory, new Uri(server.Uri), "t1", "1", 30000);
+                await first.Get("items/1");
+                var second = new Client<Echo>(factory, new Uri(server.Uri), "t2", "2", 20000);
+                await second.Get("items/1");
+                await first.Get("items/1");
+
+                Assert.Equal(new[] { "Bearer t1 1", "Bearer t2 2", "Bearer t1 1" },
+                    server.Requests.Select(x => x.Headers["Authorization"] + " " + x.Headers["X-version"]));
+            }
+        }
+
+        [Fact]
         public async Task UnreachableServer_GivesBadGateway()
         {
             var client = new Client<Echo>(new HttpClientFactory(), new Uri($"http://127.0.0.1:{TestServer.FreePort()}/"));
