@@ -106,7 +106,6 @@ namespace Rest
                         //check if credentials are expired
                         if(Configuration?.Authentication is IRevokableAuthentication revokableAuthentication && await revokableAuthentication.ShouldRevokeCredentialsAsync(context, cancellationToken)) {
                             await revokableAuthentication.RevokeCredentialsAsync(cancellationToken);
-                            context.Response.Dispose();
                             // A sent HttpRequestMessage cannot be sent again, so a new one is
                             // built rather than reusing the first.
                             context.Request = await GetRequestAsync<TResult>(method, uriBuilder.Uri, content, headers, responseFormatter, cancellationToken);
@@ -451,7 +450,6 @@ namespace Rest
                         //check if credentials are expired
                         if(Configuration?.Authentication is IRevokableAuthentication revokableAuthentication && await revokableAuthentication.ShouldRevokeCredentialsAsync(context, cancellationToken)) {
                             await revokableAuthentication.RevokeCredentialsAsync(cancellationToken);
-                            context.Response.Dispose();
                             context.Request = await GetRequestAsync(uriBuilder.Uri, headers);
                             await revokableAuthentication.SetCredentialsAsync(context.Request, cancellationToken);
                             context.Response = await httpClient.SendAsync(context.Request, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
