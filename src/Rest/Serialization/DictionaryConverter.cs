@@ -154,6 +154,11 @@ namespace Rest.Serialization
                         objectType.GenericTypeArguments[1]
                     }));
 
+            // A nested object is read with the value type when that is a dictionary too, and a
+            // value of another type is converted to the value type.
+            var valueType = objectType.GenericTypeArguments[1];
+            var nestedType = this.CanConvert(valueType) ? valueType : objectType;
+
             while (reader.Read())
             {
                 switch (reader.TokenType)
@@ -170,10 +175,7 @@ namespace Rest.Serialization
                             throw new JsonSerializationException("Unexpected end when reading dictionary");
                         }
 
-                        // A nested object is read with the value type when that is a dictionary
-                        // too, and a value of another type is converted to the value type.
-                        var valueType = objectType.GenericTypeArguments[1];
-                        var value = this.ReadValue(reader, this.CanConvert(valueType) ? valueType : objectType);
+                        var value = this.ReadValue(reader, nestedType);
 
                         dictionary[propertyName] = value == null || valueType.IsInstanceOfType(value) ? value : JToken.FromObject(value).ToObject(valueType);
                         break;
