@@ -16,7 +16,7 @@ namespace restClient
     public class Client<T> where T : class
     {
 
-        private readonly IHttpClientFactory _httpClient;
+        private readonly IHttpClientFactory _httpClientFactory;
         private HttpClient client;
         private Type type;
 
@@ -46,7 +46,7 @@ namespace restClient
 
         public Client(IHttpClientFactory httpClient, Uri baseUri, string token = null, string Version = null, int timeout = 0)
         {
-            _httpClient = httpClient;
+            _httpClientFactory = httpClient;
 
             type = this.GetType();
             client = httpClient.GetOrCreate(baseUri);
@@ -74,35 +74,35 @@ namespace restClient
         {
             try
             {
-                RefreshSerializer bo = new RefreshSerializer() { Refresh = HttpClientFactory.Refreshtoken };
-                StringContent content = MakeBodyContent(bo);
-                HttpResponseMessage refresh = await client.PostAsync("login/refresh", content);
+                RefreshSerializer refreshBody = new RefreshSerializer() { Refresh = HttpClientFactory.Refreshtoken };
+                StringContent content = MakeBodyContent(refreshBody);
+                HttpResponseMessage refreshResponse = await client.PostAsync("login/refresh", content);
 
-                if (refresh.StatusCode == HttpStatusCode.InternalServerError)
+                if (refreshResponse.StatusCode == HttpStatusCode.InternalServerError)
                 {
-                    return (null, refresh.StatusCode);
+                    return (null, refreshResponse.StatusCode);
                 }
-                if (refresh.StatusCode == HttpStatusCode.Unauthorized)
+                if (refreshResponse.StatusCode == HttpStatusCode.Unauthorized)
                 {
-                    return (null, refresh.StatusCode);
+                    return (null, refreshResponse.StatusCode);
                 }
 
-                LoginSerializer data = JsonConvert.DeserializeObject<LoginSerializer>(await refresh.Content.ReadAsStringAsync());
+                LoginSerializer data = JsonConvert.DeserializeObject<LoginSerializer>(await refreshResponse.Content.ReadAsStringAsync());
 
                 if (data == null)
                 {
-                    return (null, refresh.StatusCode);
+                    return (null, refreshResponse.StatusCode);
                 }
 
                 // Stores the new refresh token before switching the header, so the next refresh
                 // uses the rotated value.
                 HttpClientFactory.Refreshtoken = data.Data.RefreshToken;
                 MakeAuthHeader(data.Data.Token);
-                return (data, refresh.StatusCode);
+                return (data, refreshResponse.StatusCode);
             }
             catch (Exception ex)
             {
-                _httpClient.LogError(ex, "Remote API token refresh failed.");
+                _httpClientFactory.LogError(ex, "Remote API token refresh failed.");
                 return (null, HttpStatusCode.BadGateway);
             }
         }
@@ -111,30 +111,30 @@ namespace restClient
         {
             try
             {
-                HttpResponseMessage err = await client.GetAsync(uri);
+                HttpResponseMessage response = await client.GetAsync(uri);
 
                 // Becomes true only when the request was retried after a successful refresh. There
                 // is at most one retry per call.
-                bool limit = false;
-                if (err.StatusCode == HttpStatusCode.Unauthorized)
+                bool retried = false;
+                if (response.StatusCode == HttpStatusCode.Unauthorized)
                 {
-                    var (refresh, a) = await RefreshToken();
+                    var (refresh, refreshStatus) = await RefreshToken();
                     if (refresh == null)
                     {
                         // On a failed refresh the status comes from the refresh call, not from the
                         // original 401.
-                        return (default(T), limit, a);
+                        return (default(T), retried, refreshStatus);
                     }
-                    err = await client.GetAsync(uri);
-                    limit = true;
+                    response = await client.GetAsync(uri);
+                    retried = true;
                 }
                 // The body is parsed whatever the status, so error payloads are also parsed as T.
                 // An empty body gives null.
-                return (JsonConvert.DeserializeObject<T>(await err.Content.ReadAsStringAsync()), limit, err.StatusCode);
+                return (JsonConvert.DeserializeObject<T>(await response.Content.ReadAsStringAsync()), retried, response.StatusCode);
             }
             catch (Exception ex)
             {
-                _httpClient.LogError(ex, "Remote API GET failed: " + GetRequestUrl(uri));
+                _httpClientFactory.LogError(ex, "Remote API GET failed: " + GetRequestUrl(uri));
                 // BadGateway here marks a thrown exception, such as a timeout or a parse error,
                 // rather than a reply from the server.
                 return (default(T), false, HttpStatusCode.BadGateway);
@@ -170,40 +170,40 @@ namespace restClient
             {
                 StringContent postData = MakeBodyContent(data);
 
-                HttpResponseMessage err = await client.PostAsync(uri, postData);
+                HttpResponseMessage response = await client.PostAsync(uri, postData);
 
-                bool limit = false;
-                if (err.StatusCode == HttpStatusCode.Unauthorized)
+                bool retried = false;
+                if (response.StatusCode == HttpStatusCode.Unauthorized)
                 {
-                    var (refresh, a) = await RefreshToken();
+                    var (refresh, refreshStatus) = await RefreshToken();
                     if (refresh == null)
                     {
-                        return (default(T), limit, a);
+                        return (default(T), retried, refreshStatus);
                     }
-                    err = await client.PostAsync(uri, postData);
-                    limit = true;
+                    response = await client.PostAsync(uri, postData);
+                    retried = true;
                 }
 
                 // A 500 reports the retry flag as false even if a retry happened.
-                if (err.StatusCode == HttpStatusCode.InternalServerError)
+                if (response.StatusCode == HttpStatusCode.InternalServerError)
                 {
-                    _httpClient.LogWarning("Remote API POST returned 500: " + GetRequestUrl(uri));
+                    _httpClientFactory.LogWarning("Remote API POST returned 500: " + GetRequestUrl(uri));
                     return (default(T), false, HttpStatusCode.InternalServerError);
                 }
 
                 // The body is still parsed and returned on other non-success codes, which are only
                 // logged.
-                var responseBody = JsonConvert.DeserializeObject<T>(await err.Content.ReadAsStringAsync());
-                if (!err.IsSuccessStatusCode)
+                var responseBody = JsonConvert.DeserializeObject<T>(await response.Content.ReadAsStringAsync());
+                if (!response.IsSuccessStatusCode)
                 {
-                    _httpClient.LogWarning($"Remote API POST returned {(int)err.StatusCode}: {GetRequestUrl(uri)}");
+                    _httpClientFactory.LogWarning($"Remote API POST returned {(int)response.StatusCode}: {GetRequestUrl(uri)}");
                 }
 
-                return (responseBody, limit, err.StatusCode);
+                return (responseBody, retried, response.StatusCode);
             }
             catch (Exception ex)
             {
-                _httpClient.LogError(ex, "Remote API POST failed: " + GetRequestUrl(uri));
+                _httpClientFactory.LogError(ex, "Remote API POST failed: " + GetRequestUrl(uri));
                 return (default(T), false, HttpStatusCode.BadGateway);
             }
         }
@@ -214,28 +214,28 @@ namespace restClient
             {
                 StringContent patchData = MakeBodyContent(data);
 
-                HttpResponseMessage err;
+                HttpResponseMessage response;
                 HttpRequestMessage patchRequest = new HttpRequestMessage(HttpMethod.Patch, uri);
                 patchRequest.Content = patchData;
-                err = await client.SendAsync(patchRequest);
+                response = await client.SendAsync(patchRequest);
 
-                bool limit = false;
-                if (err.StatusCode == HttpStatusCode.Unauthorized)
+                bool retried = false;
+                if (response.StatusCode == HttpStatusCode.Unauthorized)
                 {
-                    var (refresh, a) = await RefreshToken();
+                    var (refresh, refreshStatus) = await RefreshToken();
                     if (refresh == null)
                     {
-                        return (default(T), limit, a);
+                        return (default(T), retried, refreshStatus);
                     }
                     // A fresh HttpRequestMessage is built because one that has already been sent
                     // cannot be sent again.
                     patchRequest = new HttpRequestMessage(HttpMethod.Patch, uri);
                     patchRequest.Content = patchData;
-                    err = await client.SendAsync(patchRequest);
-                    limit = true;
+                    response = await client.SendAsync(patchRequest);
+                    retried = true;
                 }
 
-                return (JsonConvert.DeserializeObject<T>(await err.Content.ReadAsStringAsync()), limit, err.StatusCode);
+                return (JsonConvert.DeserializeObject<T>(await response.Content.ReadAsStringAsync()), retried, response.StatusCode);
             }
             catch (Exception)
             {
@@ -248,27 +248,27 @@ namespace restClient
             try
             {
                 // A null data argument sends the PUT with no body.
-                StringContent patchData = null;
+                StringContent putData = null;
                 if (data != null)
                 {
-                    patchData = MakeBodyContent(data);
+                    putData = MakeBodyContent(data);
                 }
 
-                HttpResponseMessage err = await client.PutAsync(uri, patchData);
+                HttpResponseMessage response = await client.PutAsync(uri, putData);
 
-                bool limit = false;
-                if (err.StatusCode == HttpStatusCode.Unauthorized)
+                bool retried = false;
+                if (response.StatusCode == HttpStatusCode.Unauthorized)
                 {
-                    var (refresh, a) = await RefreshToken();
+                    var (refresh, refreshStatus) = await RefreshToken();
                     if (refresh == null)
                     {
-                        return (default(T), limit, a);
+                        return (default(T), retried, refreshStatus);
                     }
-                    err = await client.PutAsync(uri, patchData);
-                    limit = true;
+                    response = await client.PutAsync(uri, putData);
+                    retried = true;
                 }
 
-                return (JsonConvert.DeserializeObject<T>(await err.Content.ReadAsStringAsync()), limit, err.StatusCode);
+                return (JsonConvert.DeserializeObject<T>(await response.Content.ReadAsStringAsync()), retried, response.StatusCode);
             }
             catch (Exception)
             {
@@ -280,21 +280,21 @@ namespace restClient
         {
             try
             {
-                HttpResponseMessage err = await client.DeleteAsync(uri);
+                HttpResponseMessage response = await client.DeleteAsync(uri);
 
-                bool limit = false;
-                if (err.StatusCode == HttpStatusCode.Unauthorized)
+                bool retried = false;
+                if (response.StatusCode == HttpStatusCode.Unauthorized)
                 {
-                    var (refresh, a) = await RefreshToken();
+                    var (refresh, refreshStatus) = await RefreshToken();
                     if (refresh == null)
                     {
-                        return (default(T), limit, a);
+                        return (default(T), retried, refreshStatus);
                     }
-                    err = await client.DeleteAsync(uri);
-                    limit = true;
+                    response = await client.DeleteAsync(uri);
+                    retried = true;
                 }
 
-                return (JsonConvert.DeserializeObject<T>(await err.Content.ReadAsStringAsync()), limit, err.StatusCode);
+                return (JsonConvert.DeserializeObject<T>(await response.Content.ReadAsStringAsync()), retried, response.StatusCode);
             }
             catch (Exception)
             {
