@@ -84,13 +84,13 @@ namespace RestClient
                     // synchronization context, so a caller blocking on the task does not deadlock.
                     HttpResponseMessage result = await client.GetAsync(url).ConfigureAwait(false);
 
-                    string parsedResult = await result.Content.ReadAsStringAsync().ConfigureAwait(false);
+                    string responseContent = await result.Content.ReadAsStringAsync().ConfigureAwait(false);
 
                     if (result.IsSuccessStatusCode)
                     {
                         // Only a success status reaches deserialization; an empty or "null" body
                         // yields default(TResult) without an error message.
-                        return JsonConvert.DeserializeObject<TResult>(parsedResult);
+                        return JsonConvert.DeserializeObject<TResult>(responseContent);
                     }
 
                     if (result.StatusCode == HttpStatusCode.NotFound)
@@ -145,9 +145,9 @@ namespace RestClient
         /// <typeparam name="TResult">Generic model</typeparam>
         /// <param name="relativeUrl">The relative url for client</param>
         /// <param name="withBaseUrl">A possibility to send url (starts with http)</param>
-        /// <param name="Position">The input data</param>
+        /// <param name="body">The input data</param>
         /// <returns>A string json if there is a result. Otherwise an empty string</returns>
-        protected async Task<string> PostWithReturnDataAsync<TResult>(string relativeUrl, bool withBaseUrl, TResult Position)
+        protected async Task<string> PostWithReturnDataAsync<TResult>(string relativeUrl, bool withBaseUrl, TResult body)
         {
             // Stays empty on every failure path, so callers parsing the result get an empty
             // string, never null.
@@ -182,7 +182,7 @@ namespace RestClient
             {
                 try
                 {
-                    string json = JsonConvert.SerializeObject(Position);
+                    string json = JsonConvert.SerializeObject(body);
                     HttpContent content = new StringContent(json, Encoding.UTF8, "application/json");
 
                     HttpResponseMessage response = await client.PostAsync(url.ToString(), content).ConfigureAwait(false);

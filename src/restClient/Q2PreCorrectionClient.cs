@@ -41,11 +41,11 @@ namespace RestClient
             var response = await this.PostWithReturnDataAsync(urlLogin, false, user).ConfigureAwait(false);
             // Any POST failure returns an empty string, which deserializes to null and leads to
             // the exception below, including ErrorMessage.
-            CustomJwt tmp = JsonConvert.DeserializeObject<CustomJwt>(response);
+            CustomJwt jwt = JsonConvert.DeserializeObject<CustomJwt>(response);
 
-            if (tmp != null)
+            if (jwt != null)
             {
-                SetToken(tmp.access_token);
+                SetToken(jwt.access_token);
             }
             else
             {
