@@ -560,9 +560,9 @@ namespace Rest
 
                 if(request.Content != null) {
                     // Reads the serialized body into the log only when Information logging is on.
-                    var content1 = await request.Content.ReadAsStringAsync();
-                    if(!string.IsNullOrEmpty(content1)) {
-                        info += $"\r\nContent: {content1}";
+                    var requestContent = await request.Content.ReadAsStringAsync();
+                    if(!string.IsNullOrEmpty(requestContent)) {
+                        info += $"\r\nContent: {requestContent}";
                     }
                 }
 

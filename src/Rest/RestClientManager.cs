@@ -44,9 +44,7 @@ namespace Rest
             // The url string is the key as given, so urls differing only in case or a trailing
             // slash get separate clients. Under a race OnCreate may run twice for one url and the
             // losing client is dropped without being disposed.
-            var restClient = this.restClients.GetOrAdd(url, this.OnCreate);
-
-            return restClient;
+            return this.restClients.GetOrAdd(url, this.OnCreate);
         }
 
         ~RestClientManager()
@@ -105,9 +103,7 @@ namespace Rest
                 }
             };
 
-            var restClient = new RestClient(configuration, RestClientLogging.LoggerFactory.CreateLogger<RestClient>());
-
-            return restClient;
+            return new RestClient(configuration, RestClientLogging.LoggerFactory.CreateLogger<RestClient>());
         }
     }
 }

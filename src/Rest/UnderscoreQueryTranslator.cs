@@ -9,10 +9,7 @@ namespace Rest
     {
         protected override string SerializeProperty(string propertyName)
         {
-            var serializedPropertyName =
-                Regex.Replace(propertyName, "[A-Z]", x => x.Index == 0 ? x.Value.ToLowerInvariant() : "_" + x.Value.ToLowerInvariant());
-
-            return serializedPropertyName;
+            return Regex.Replace(propertyName, "[A-Z]", x => x.Index == 0 ? x.Value.ToLowerInvariant() : "_" + x.Value.ToLowerInvariant());
         }
     }
 }

@@ -56,7 +56,6 @@ namespace Rest.Serialization
         {
             // Comments before a value are skipped; ending inside them is an error.
             while (reader.TokenType == JsonToken.Comment)
-                // skip comments
             {
                 if (!reader.Read())
                 {
